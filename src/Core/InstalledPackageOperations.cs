@@ -1,7 +1,7 @@
 /*
  * Progress and result types for batch installs: InstallProgress is reported per package during a
  * batch, and one InstallOutcome is produced for each requested package. AlreadyInstalled is kept
- * distinct from a fresh install.
+ * distinct from a fresh install, and Cancelled marks a package a cancelled batch never reached.
  */
 namespace LaraFree.Core;
 
@@ -16,7 +16,7 @@ public class InstallProgress
     public long Total { get; set; }
 }
 
-public enum InstallOutcomeState { Installed, AlreadyInstalled, Failed }
+public enum InstallOutcomeState { Installed, AlreadyInstalled, Failed, Cancelled }
 
 public class InstallOutcome
 {

@@ -99,7 +99,7 @@ public partial class FirstRunWizard : Window
     /// install state is left out.
     /// </summary>
     private List<PackageInfo> MissingRecommendedPackages() =>
-        new PackageDownloader().GetEntries(App.Registry)
+        PackageCatalog.GetEntries(App.Downloader, App.Registry)
             .Where(e => e.Package.Recommended && e.State == PackageInstallState.NotInstalled)
             .Select(e => e.Package).ToList();
 
