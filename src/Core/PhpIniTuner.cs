@@ -56,6 +56,18 @@ namespace LaraFree.Core
                 ("upload_tmp_dir", "\"" + LfPaths.Fwd(UploadsDir) + "\""),
             };
 
+        /// <summary>
+        /// The Settings page's PHP fields, with the same defaults the page uses; none without
+        /// settings.
+        /// </summary>
+        private static (string Key, string Value)[] PinnedSettings(SettingsManager? settings) =>
+            settings == null ? Array.Empty<(string, string)>() : new[]
+            {
+                ("display_errors", settings.Get("php", "displayErrors", true) ? "On" : "Off"),
+                ("memory_limit", settings.Get("php", "memoryLimit", "256M")),
+                ("upload_max_filesize", settings.Get("php", "uploadMaxSize", "64M")),
+            };
+
         public string VersionDir => _versionDir;
         public string IniPath => Path.Combine(_versionDir, "php.ini");
 
@@ -64,7 +76,7 @@ namespace LaraFree.Core
         /// <summary>
         /// Tunes the php.ini of whichever PHP version the registry reports and does nothing when
         /// there is none. Every exception is swallowed, so a failed edit never reaches the caller.
-        /// Without settings, no per-user extension state is applied.
+        /// Without settings, no per-user extension state or PHP setting is applied.
         /// </summary>
         public static void EnsureForActiveVersion(BinaryRegistry registry, SettingsManager? settings = null)
         {
@@ -72,14 +84,15 @@ namespace LaraFree.Core
             {
                 var dir = registry.GetVersionDir("php");
                 if (dir == null) return;
-                new PhpIniTuner(dir).Ensure(settings == null ? null : PhpExtensions.GetUserState(settings));
+                new PhpIniTuner(dir).Ensure(settings == null ? null : PhpExtensions.GetUserState(settings), settings);
             }
             catch { }
         }
 
-        public void Ensure(IDictionary<string, bool>? userExtensions = null)
+        public void Ensure(IDictionary<string, bool>? userExtensions = null, SettingsManager? settings = null)
         {
             EnsureFileExists();
+            var pinned = PinnedTempDirs().Concat(PinnedSettings(settings)).ToArray();
 
             var lines = new List<string>(File.ReadAllLines(IniPath));
 
@@ -111,7 +124,7 @@ namespace LaraFree.Core
             }
             EnsureDirective(ExtensionDirKey, ExtensionDirValue, lines);
             foreach (var (key, value) in Directives) EnsureDirective(key, value, lines);
-            foreach (var (key, value) in PinnedTempDirs()) EnsureDirective(key, value, lines);
+            foreach (var (key, value) in pinned) EnsureDirective(key, value, lines);
 
             // The block holds only what the in-place pass could not satisfy; a file containing
             // ';extension=gd' had that line uncommented above, so gd is not repeated here.
@@ -136,7 +149,7 @@ namespace LaraFree.Core
             foreach (var (key, value) in Directives)
                 if (!SatisfiedIn(lines, key, value))
                     block.Add($"{key} = {value}");
-            foreach (var (key, value) in PinnedTempDirs())
+            foreach (var (key, value) in pinned)
                 if (!SatisfiedIn(lines, key, value))
                     block.Add($"{key} = {value}");
             block.Add(BlockEnd);

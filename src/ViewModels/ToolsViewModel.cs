@@ -5,7 +5,8 @@
  * header text and the one-click install label and tooltip. Each row's commands hand the row itself
  * to the owning ToolsViewModel, and the row's internal setters and SetError let assembly code
  * report progress and failures. Because most display properties are computed, the Apply methods
- * raise their change notifications explicitly.
+ * raise their change notifications explicitly. ToolsViewModel, at the end, loads the snapshots into
+ * the cards, groups them and runs the install, activate, remove and open actions the rows hand it.
  */
 using System;
 using System.Collections.Generic;
@@ -68,6 +69,7 @@ public class ToolVersionVm : ViewModelBase
             {
                 Raise(nameof(InstallLabel));
                 Raise(nameof(ErrorText));
+                Raise(nameof(InstallVisible));
             }
         }
     }
@@ -167,6 +169,7 @@ public class ToolVersionVm : ViewModelBase
         Raise(nameof(StateChip)); Raise(nameof(IsCurrent)); Raise(nameof(NotInstalled));
         Raise(nameof(CanActivate)); Raise(nameof(CanRemove)); Raise(nameof(InstallLabel));
         Raise(nameof(InstallVisible)); Raise(nameof(ErrorText)); Raise(nameof(FolderName));
+        Raise(nameof(SizeText));
     }
 
     /// <summary>Records a failure so the reason shows right under the failed attempt.</summary>
@@ -327,6 +330,7 @@ public class ToolCardVm : ViewModelBase
         Raise(nameof(IsEmpty));
         Raise(nameof(HasPrimaryInstall));
         Raise(nameof(Monogram));
+        Raise(nameof(SizeText));
         Raise(nameof(ToggleLabel));
 
         // Tell the user in one plain line
@@ -423,5 +427,170 @@ public class ToolGroupVm : ViewModelBase
         Note = group == "Database engine"
             ? "MySQL and MariaDB share port 3306 - keep one active and stop the other before switching."
             : null!;
+    }
+}
+
+/// <summary>The Tools page: every tool card under its group heading, the actions its rows hand
+/// over, and the install queue popup.</summary>
+public class ToolsViewModel : ViewModelBase
+{
+    private readonly ILarafreeBridge _bridge;
+    /// <summary>One card per tool, kept across loads so a later snapshot updates the same
+    /// instance (and its rows, expansion and running progress).</summary>
+    private readonly Dictionary<string, ToolCardVm> _cards = new(StringComparer.OrdinalIgnoreCase);
+    private int _running;            // installs started and not yet finished
+
+    public ObservableCollection<ToolGroupVm> Groups { get; } = new();
+    public InstallQueueVm Queue { get; } = new();
+
+    /// <summary>True while at least one install runs.</summary>
+    public bool IsBusy => _running > 0;
+
+    public ToolsViewModel(ILarafreeBridge bridge)
+    {
+        _bridge = bridge;
+        Fire(LoadAsync);
+    }
+
+    private async Task LoadAsync()
+    {
+        var snapshot = await _bridge.BinariesGetToolCards();
+        foreach (var card in snapshot)
+        {
+            if (_cards.TryGetValue(card.Tool, out var vm)) vm.Apply(card);
+            else _cards[card.Tool] = new ToolCardVm(this, card);
+        }
+
+        // The groups and their card lists are rebuilt only when their order or membership changed,
+        // so a plain refresh leaves the page's items in place.
+        var order = snapshot.Select(c => c.Group).Distinct().ToList();
+        if (!Groups.Select(g => g.Group).SequenceEqual(order))
+        {
+            Groups.Clear();
+            foreach (var name in order) Groups.Add(new ToolGroupVm(name));
+        }
+        foreach (var group in Groups)
+        {
+            var cards = snapshot.Where(c => c.Group == group.Group).Select(c => _cards[c.Tool]).ToList();
+            if (group.Cards.SequenceEqual(cards)) continue;
+            group.Cards.Clear();
+            foreach (var c in cards) group.Cards.Add(c);
+        }
+    }
+
+    internal async Task InstallAsync(ToolVersionVm row)
+    {
+        // The card's one-click install and the row's own button can both reach the same row.
+        if (row.IsRunning) return;
+        _cards.TryGetValue(row.Tool, out var card);
+        var done = false;
+        // Progress<T> posts to the UI thread; reports still queued when the install has ended are
+        // dropped so they cannot bring back the finished row's progress.
+        var progress = new Progress<InstallProgress>(p =>
+        {
+            if (done) return;
+            var percent = p.Total > 0 ? Math.Min(100.0, p.Current * 100.0 / p.Total) : 0;
+            var text = p.Phase switch
+            {
+                "download" => p.Total > 0
+                    ? $"Downloading {HumanSize(p.Current)} of {HumanSize(p.Total)}"
+                    : $"Downloading {HumanSize(p.Current)}",
+                "extract" => $"Extracting {p.Current} of {p.Total} files",
+                _ => p.Phase,
+            };
+            row.ProgressValue = percent;
+            row.StatusText = text;
+            card?.SetActivity($"{row.Key}: {text}");
+            Queue.Title = $"Installing {p.Key}";
+            Queue.Detail = text;
+            Queue.Percent = percent;
+        });
+
+        // A retry hides the earlier failure while the new attempt runs.
+        row.IsFailed = false;
+        row.IsRunning = true;
+        row.ProgressValue = 0;
+        row.StatusText = "Queued";
+        card?.SetActivity($"{row.Key}: queued");
+        Queue.Title = $"Installing {row.Key}";
+        Queue.Detail = "Queued";
+        Queue.Percent = 0;
+        Queue.IsVisible = true;
+        _running++;
+        Raise(nameof(IsBusy));
+        CommandManager.InvalidateRequerySuggested();
+        try
+        {
+            var outcomes = await _bridge.BinariesInstallBatch(new[] { row.Key }, progress);
+            done = true;
+            row.IsRunning = false;
+            row.StatusText = "";
+            var outcome = outcomes.FirstOrDefault();
+            if (outcome is { State: InstallOutcomeState.Failed }) row.SetError(outcome.Message);
+        }
+        catch (Exception ex)
+        {
+            done = true;
+            row.IsRunning = false;
+            row.SetError(ex.Message);
+        }
+        finally
+        {
+            card?.SetActivity(null);
+            _running--;
+            if (_running == 0) Queue.IsVisible = false;
+            Raise(nameof(IsBusy));
+            CommandManager.InvalidateRequerySuggested();
+        }
+        // The reload runs after IsRunning is cleared, so the fresh snapshot settles the row.
+        await LoadAsync();
+    }
+
+    internal async Task ActivateAsync(ToolVersionVm row)
+    {
+        await _bridge.BinariesSetActive(row.Tool, row.FolderName);
+        await LoadAsync();
+    }
+
+    internal async Task RemoveAsync(ToolVersionVm row)
+    {
+        var name = _cards.TryGetValue(row.Tool, out var card) ? card.DisplayName : row.Tool;
+        var what = BinaryRegistry.IsFlatExe(row.Tool) ? name : $"{name} {row.FolderName}";
+        if (Views.FrontDialog.ShowYesNo($"Remove {what}?\nIts files are deleted from bin\\{row.Tool}.",
+                MessageBoxImage.Warning) != MessageBoxResult.Yes)
+            return;
+        var r = await _bridge.BinariesRemove(row.Tool, row.FolderName);
+        // A reload would settle a still-installed row and wipe the reason, so only a successful
+        // removal reloads.
+        if (!r.Ok) { row.SetError(r.Message); return; }
+        await LoadAsync();
+    }
+
+    /// <summary>Single-file tools live directly in bin\&lt;tool&gt;\; the others in their version
+    /// folder.</summary>
+    internal void OpenFolderOf(ToolVersionVm row) => OpenPath(BinaryRegistry.IsFlatExe(row.Tool)
+        ? LfPaths.ToolBin(row.Tool)
+        : Path.Combine(LfPaths.ToolBin(row.Tool), row.FolderName));
+
+    internal void OpenPath(string path) => Fire(() => _bridge.AppOpenPath(path));
+
+    /// <summary>Edits the active PHP version's extensions; a save reloads the cards.</summary>
+    internal void OpenPhpExtensions() => Fire(async () =>
+    {
+        var list = await _bridge.PhpExtensionsList();
+        var version = _cards.TryGetValue("php", out var php) ? php.ActiveVersion ?? "" : "";
+        var dialog = new Views.PhpExtensionsDialog(_bridge, version, list);
+        dialog.ShowDialog();
+        if (dialog.ViewModel.AppliedOk) await LoadAsync();
+    });
+
+    /// <summary>830 KB, 12.4 MB, 1.1 GB.</summary>
+    public static string HumanSize(long bytes)
+    {
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        if (bytes < 1024) return bytes.ToString(inv) + " B";
+        if (bytes < 1024L * 1024) return (bytes / 1024.0).ToString("F0", inv) + " KB";
+        if (bytes < 1024L * 1024 * 1024) return (bytes / (1024.0 * 1024)).ToString("F1", inv) + " MB";
+        return (bytes / (1024.0 * 1024 * 1024)).ToString("F1", inv) + " GB";
     }
 }
