@@ -282,10 +282,10 @@ public class ServiceController
         {
             await using var c = new MySqlConnection(ConnectionString(""));
             await c.OpenAsync();
-            // The password goes on the account this login matched. With skip-name-resolve a login
-            // over TCP matches root@127.0.0.1 where that account exists (MariaDB's install-db makes
-            // one), never root@localhost. ALTER USER CURRENT_USER() cannot be used: MariaDB 10.11
-            // stores an empty password for it.
+            // The password goes on the account this login matched: with skip-name-resolve a TCP
+            // login from 127.0.0.1 never matches root@localhost on MariaDB 10.11, but root@127.0.0.1
+            // (which Debian's mariadb-install-db creates). ALTER USER CURRENT_USER() is no way
+            // round that: MariaDB 10.11 stores an empty password for it.
             await using var who = new MySqlCommand("SELECT CURRENT_USER()", c);
             string account = (string)(await who.ExecuteScalarAsync())!;
             int at = account.LastIndexOf('@');

@@ -21,6 +21,7 @@ static class TestEnv
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("LAFREE_ROOT", Root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
     }
 
     /// <summary>Empties the root, drops a www relocation and lays the folders out again.</summary>
