@@ -14,7 +14,7 @@ namespace LaraFree.Core;
 public class VHostManager
 {
     /// <summary>The rule the Sites page and the installer check, applied to the trimmed name.</summary>
-    private static readonly Regex NamePattern = new(@"^[a-z0-9][a-z0-9\-_.]{0,63}$", RegexOptions.Compiled);
+    internal static readonly Regex NamePattern = new(@"^[a-z0-9][a-z0-9\-_.]{0,63}$", RegexOptions.Compiled);
 
     // The first ServerName and DocumentRoot are the site's: with SSL the port-80 block has no
     // DocumentRoot, and both blocks name the same domain.
