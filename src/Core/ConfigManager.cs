@@ -199,9 +199,9 @@ namespace LaraFree.Core
         }
 
         /// <summary>
-        /// Returns the vhost text without writing it. Without SSL it is a single block on port 80.
-        /// With SSL it is a port-80 block that redirects permanently to https, plus a block on the
-        /// HTTPS port from settings that reads &lt;name&gt;.crt and &lt;name&gt;.key from the vhost
+        /// Returns the vhost text without writing it. Without SSL it is a single block on the HTTP
+        /// port from settings. With SSL it is an HTTP block that redirects permanently to https on
+        /// the HTTPS port (named in the URL unless it is 443), plus a block on the HTTPS port that reads &lt;name&gt;.crt and &lt;name&gt;.key from the vhost
         /// folder; this method does not create those files. Log files are named after the domain,
         /// for example "app.test-error.log".
         /// </summary>
@@ -209,11 +209,12 @@ namespace LaraFree.Core
         {
             string doc = LfPaths.Fwd(siteDir);
             string logs2 = LfPaths.Fwd(LfPaths.Logs);
+            int port = _settings.Get<int>("ports", "apache", 80);
             int sslPort = _settings.Get<int>("ports", "https", 443);
 
             if (!ssl)
             {
-                return $@"<VirtualHost *:80>
+                return $@"<VirtualHost *:{port}>
     ServerName {domain}
     DocumentRoot ""{doc}""
     <Directory ""{doc}"">
@@ -229,9 +230,10 @@ namespace LaraFree.Core
 
             string crt = LfPaths.Fwd(Path.Combine(LfPaths.VHostDir, name + ".crt"));
             string key = LfPaths.Fwd(Path.Combine(LfPaths.VHostDir, name + ".key"));
-            return $@"<VirtualHost *:80>
+            string httpsHost = sslPort == 443 ? domain : $"{domain}:{sslPort}";
+            return $@"<VirtualHost *:{port}>
     ServerName {domain}
-    Redirect permanent / https://{domain}/
+    Redirect permanent / https://{httpsHost}/
 </VirtualHost>
 <VirtualHost *:{sslPort}>
     ServerName {domain}
@@ -339,11 +341,12 @@ skip-name-resolve";
             string key = LfPaths.Fwd(Path.Combine(certDir, "default.key"));
             bool hasCert = File.Exists(Path.Combine(certDir, "default.crt")) &&
                            File.Exists(Path.Combine(certDir, "default.key"));
+            int port = _settings.Get<int>("ports", "apache", 80);
             int sslPort = _settings.Get<int>("ports", "https", 443);
 
             var sb = new StringBuilder();
             sb.AppendLine("# LaraFree default catch-all virtual host");
-            sb.AppendLine("<VirtualHost *:80>");
+            sb.AppendLine($"<VirtualHost *:{port}>");
             sb.AppendLine("    ServerName _larafree_default_");
             sb.AppendLine($"    DocumentRoot \"{docRoot}\"");
             sb.AppendLine($"    <Directory \"{docRoot}\">");

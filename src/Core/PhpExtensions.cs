@@ -44,8 +44,8 @@ public static class PhpExtensions
 
     /// <summary>
     /// Accepts an active <c>extension=X</c> line or a commented-out <c>;extension=X</c>
-    /// line. Returns the trimmed extension name and whether the line was commented out
-    /// (disabled). Values that contain a path separator or end in ".dll" are skipped.
+    /// line. Returns the trimmed extension name, without an inline comment, and whether the
+    /// line was commented out (disabled). Values that contain a path separator or end in ".dll" are skipped.
     /// </summary>
     private static bool TryParseExtensionLine(string line, out string? name, out bool commented)
     {
@@ -61,6 +61,9 @@ public static class PhpExtensions
             l = l.Substring("extension=".Length).Trim();
         }
         else return false;
+        // An inline '; comment' ends an unquoted value.
+        int semi = l.IndexOf(';');
+        if (semi >= 0 && !l.StartsWith('"')) l = l[..semi].TrimEnd();
         if (l.Length == 0 || l.Contains('\\') || l.Contains('/') || l.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             return false;
         name = l;

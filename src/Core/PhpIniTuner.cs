@@ -66,6 +66,8 @@ namespace LaraFree.Core
                 ("display_errors", settings.Get("php", "displayErrors", true) ? "On" : "Off"),
                 ("memory_limit", settings.Get("php", "memoryLimit", "256M")),
                 ("upload_max_filesize", settings.Get("php", "uploadMaxSize", "64M")),
+                // PHP refuses a request body over post_max_size, so it follows the upload size.
+                ("post_max_size", settings.Get("php", "uploadMaxSize", "64M")),
             };
 
         public string VersionDir => _versionDir;
@@ -407,8 +409,9 @@ namespace LaraFree.Core
 
         /// <summary>
         /// Splits 'key = value' after removing one leading ';' or '//' marker, which sets
-        /// commented; '; extension = gd' gives extension, gd, true. A line with no '=' or with '='
-        /// first returns false, leaving key and value null.
+        /// commented; '; extension = gd' gives extension, gd, true. An unquoted value ends at an
+        /// inline ';' comment, while a quoted one such as "N;/path" stays whole. A line with no '='
+        /// or with '=' first returns false, leaving key and value null.
         /// </summary>
         private static bool TryParseDirective(string line, out string key, out string value, out bool commented)
         {
@@ -422,6 +425,8 @@ namespace LaraFree.Core
             if (eq <= 0) return false;
             key = t[..eq].Trim();
             value = t[(eq + 1)..].Trim();
+            int semi = value.IndexOf(';');
+            if (semi >= 0 && !value.StartsWith('"')) value = value[..semi].TrimEnd();
             return key.Length > 0;
         }
 

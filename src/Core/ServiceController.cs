@@ -60,6 +60,12 @@ public class ServiceController
     private readonly Dictionary<string, Process> _procs = new();
     private readonly object _logGate = new();
 
+    /// <summary>
+    /// The last line Apache wrote on its error stream, where httpd reports what stops it before
+    /// its ErrorLog is open; kept in memory, since httpd holds logs/apache.log itself.
+    /// </summary>
+    private string? _apacheError;
+
     public event Action? StatusChanged;
 
     public ServiceController(BinaryRegistry registry, SettingsManager settings, ConfigManager config)
@@ -95,7 +101,13 @@ public class ServiceController
         if (name == "php") name = "apache";
         if (!_statuses.ContainsKey(name)) return Fail($"Unknown service '{name}'.");
         string? exe = _registry.GetExePath(name);
-        if (exe == null) return Fail($"{name} is not installed (no active version).");
+        if (exe == null)
+        {
+            // The Dashboard card shows why, from the status.
+            string reason = $"{name} is not installed (no active version).";
+            SetState(name, ServiceState.Error, reason);
+            return Fail(reason);
+        }
 
         lock (_gate)
         {
@@ -128,6 +140,7 @@ public class ServiceController
                 _ => $"--defaults-file=\"{DbIni(name)}\" --console",
             };
             // Apache writes its own log (httpd.conf's ErrorLog is logs/apache.log).
+            if (name == "apache") _apacheError = null;
             var p = Launch(name, exe, args, toLog: name != "apache");
             lock (_gate) _procs[name] = p;
             p.Exited += (_, _) => OnExited(name, p, logStart);
@@ -152,7 +165,8 @@ public class ServiceController
             if (failed)
             {
                 await exited;
-                return Failed(name, LastLineSince(name, logStart) ?? $"exited with code {p.ExitCode}");
+                return Failed(name, LastLineSince(name, logStart) ?? (name == "apache" ? _apacheError : null)
+                    ?? $"exited with code {p.ExitCode}");
             }
             StatusChanged?.Invoke();
 
@@ -215,9 +229,13 @@ public class ServiceController
         return results;
     }
 
-    /// <summary>The last lines of logs/&lt;name&gt;.log; no file gives an empty list.</summary>
+    /// <summary>
+    /// The last lines of logs/&lt;name&gt;.log; no file gives an empty list. php's errors land in
+    /// Apache's log, since php-cgi runs inside Apache.
+    /// </summary>
     public List<string> GetLogs(string name, int lines)
     {
+        if (name == "php") name = "apache";
         string path = LfPaths.LogFile(name);
         if (!File.Exists(path)) return new List<string>();
         var all = ReadFrom(path, 0).Split('\n').Select(l => l.TrimEnd('\r')).ToList();
@@ -343,7 +361,7 @@ public class ServiceController
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardOutput = toLog,
-                RedirectStandardError = toLog,
+                RedirectStandardError = toLog || name == "apache",
             },
         };
         if (toLog)
@@ -351,12 +369,11 @@ public class ServiceController
             p.OutputDataReceived += (_, e) => AppendLog(name, e.Data);
             p.ErrorDataReceived += (_, e) => AppendLog(name, e.Data);
         }
+        else if (name == "apache")
+            p.ErrorDataReceived += (_, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) _apacheError = e.Data.Trim(); };
         p.Start();
-        if (toLog)
-        {
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-        }
+        if (toLog) p.BeginOutputReadLine();
+        if (p.StartInfo.RedirectStandardError) p.BeginErrorReadLine();
         return p;
     }
 

@@ -3,9 +3,11 @@
  * <name>.test with a hosts entry. The vhost files are the record of which sites exist, so List
  * reads them back. Creating, removing and switching SSL write the vhost through ConfigManager, the
  * certificates through SslManager and the hosts entry through HostsFileService; a hosts file that
- * cannot be changed leaves the site in place with a message saying what to add by hand. A watcher
- * on www reports new folders that could become sites.
+ * cannot be changed leaves the site in place with a message saying what to add by hand. A settings
+ * change writes every site's vhost again, so the sites follow the ports. A watcher on www reports
+ * new folders that could become sites.
  */
+using System.Collections.Concurrent;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -28,6 +30,9 @@ public class VHostManager
     private readonly SettingsManager _settings;
     private FileSystemWatcher? _watcher;
 
+    /// <summary>The folders AppInstaller is installing into, which the watcher does not offer meanwhile.</summary>
+    internal readonly ConcurrentDictionary<string, bool> Installing = new();
+
     /// <summary>Raised on a watcher thread with the name of a new folder in www.</summary>
     public event Action<string>? NewFolderDetected;
 
@@ -37,6 +42,10 @@ public class VHostManager
         _ssl = ssl;
         _hosts = hosts;
         _settings = settings;
+        _settings.Changed += () =>
+        {
+            foreach (var v in List()) _config.WriteVhost(v.Name, v.Domain, v.SiteDir, v.SslEnabled);
+        };
     }
 
     /// <summary>One entry per .conf in the vhost folder except _default.conf, sorted by name.</summary>
@@ -177,7 +186,7 @@ public class VHostManager
 
     private void OnFolderAppeared(string? name)
     {
-        if (name == null || !_settings.Get<bool>("general", "autoDetectNewSites", true)) return;
+        if (name == null || Installing.ContainsKey(name) || !_settings.Get<bool>("general", "autoDetectNewSites", true)) return;
         if (ScanForNewFolders().Contains(name)) NewFolderDetected?.Invoke(name);
     }
 

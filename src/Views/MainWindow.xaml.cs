@@ -1,6 +1,7 @@
 /*
  * The main window: binds a MainViewModel over the app bridge whose navigate delegate puts a new
- * page for the route into the frame, and selects the first menu item once the window has loaded.
+ * page for the route into the frame, which keeps no back history, and selects the first menu item
+ * once the window has loaded.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +17,12 @@ public partial class MainWindow : Window
         var vm = new MainViewModel(((App)Application.Current).Bridge, Navigate);
         DataContext = vm;
         Loaded += (_, _) => vm.SelectFirst();
+        // No back history: an earlier page's view model has stopped, so Backspace, Alt+Left and
+        // the mouse's back button must not return to it.
+        PageFrame.Navigated += (_, _) =>
+        {
+            while (PageFrame.CanGoBack) PageFrame.RemoveBackEntry();
+        };
     }
 
     /// <summary>

@@ -1,7 +1,8 @@
 /*
  * The App Templates page through AppInstaller, built as App builds it: the blank and laravel
  * installs (laravel through stand-ins for php.exe and composer.phar), the dependency probe, the
- * refusals that must leave www and the vhosts untouched, and a failing composer run.
+ * refusals that must leave www and the vhosts untouched, a failing composer run, and the www
+ * watcher leaving the installer's own folder alone.
  */
 using LaraFree.Core;
 using Xunit;
@@ -84,6 +85,22 @@ public class AppInstallerTests
         Assert.Contains("Installing dependencies", log);
         var site = Assert.Single(_vhosts.List());
         Assert.Equal(LfPaths.Fwd(Path.Combine(Www("shop"), "public")), LfPaths.Fwd(site.SiteDir));
+    }
+
+    [Fact]
+    public async Task Install_IsNotOfferedByTheWatcher_WhileAFolderMadeByHandIs()
+    {
+        // Like create-project: the folder first, public/ a while later.
+        LaravelTools("mkdir -p \"$4\"; sleep 1; mkdir -p \"$4/public\"");
+        var seen = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _vhosts.NewFolderDetected += seen.Enqueue;
+        _vhosts.StartWatching();
+
+        var r = await _installer.InstallAsync(new InstallOptions { Name = "shop", TemplateId = "laravel" }, null);
+        Assert.True(r.Ok, r.Message);
+        Directory.CreateDirectory(Www("mine"));
+        for (int i = 0; i < 50 && seen.IsEmpty; i++) await Task.Delay(100);
+        Assert.Equal(["mine"], seen);
     }
 
     [Fact]

@@ -72,15 +72,17 @@ public class ConfigTests
         var noPhp = PhpExtensions.Apply(_registry, _settings, new Dictionary<string, bool> { ["gd"] = true });
         Assert.False(noPhp.Ok);
 
-        var dir = Php("extension_dir = \"ext\"\nextension=curl\n;extension=gd\n;extension=sodium\n;extension=C:\\php\\ext\\php_x.dll\n");
-        Assert.Equal(new[] { "curl:True", "gd:False", "sodium:False" },
+        var dir = Php("extension_dir = \"ext\"\nextension=curl\n;extension=gd\n;extension=sodium\n;extension=C:\\php\\ext\\php_x.dll\n" +
+            ";extension=exif      ; Must be after mbstring as it depends on it\n");
+        Assert.Equal(new[] { "curl:True", "exif:False", "gd:False", "sodium:False" },
             PhpExtensions.ReadList(_registry).Select(e => $"{e.Name}:{e.Enabled}"));
 
-        var result = PhpExtensions.Apply(_registry, _settings, new Dictionary<string, bool> { ["curl"] = false, ["sodium"] = true });
+        var result = PhpExtensions.Apply(_registry, _settings, new Dictionary<string, bool> { ["curl"] = false, ["sodium"] = true, ["exif"] = true });
         Assert.True(result.Ok, result.Message);
         var ini = File.ReadAllLines(Path.Combine(dir, "php.ini"));
         // Lines are switched in place; built-ins the file never names go into LaraFree's block.
         Assert.Equal(new[] { ";extension=curl", "extension=gd", "extension=sodium" }, ini[1..4]);
+        Assert.Equal("extension=exif", ini[5]);
         Assert.Contains("extension=mbstring", ini[5..]);
         Assert.DoesNotContain("extension=curl", ini);
 
@@ -93,19 +95,19 @@ public class ConfigTests
     [Fact]
     public void PhpSettings_ReachTheActivePhpIni()
     {
-        var dir = Php("display_errors = Off\n;memory_limit = 128M\n");
+        var dir = Php("display_errors = Off\n;memory_limit = 128M\npost_max_size = 8M\n");
         var iniPath = Path.Combine(dir, "php.ini");
 
         // The defaults: in place where php.ini names the directive, else in LaraFree's block.
         _config.RegenerateAll();
         var ini = File.ReadAllLines(iniPath);
-        Assert.Equal(new[] { "display_errors = On", "memory_limit = 256M" }, ini[..2]);
-        Assert.Contains("upload_max_filesize = 64M", ini[2..]);
+        Assert.Equal(new[] { "display_errors = On", "memory_limit = 256M", "post_max_size = 64M" }, ini[..3]);
+        Assert.Contains("upload_max_filesize = 64M", ini[3..]);
 
         _settings.SetSection("php", new Dictionary<string, object?>
         { ["displayErrors"] = false, ["memoryLimit"] = "512M", ["uploadMaxSize"] = "128M" });
         ini = File.ReadAllLines(iniPath);
-        Assert.Equal(new[] { "display_errors = Off", "memory_limit = 512M" }, ini[..2]);
+        Assert.Equal(new[] { "display_errors = Off", "memory_limit = 512M", "post_max_size = 128M" }, ini[..3]);
         Assert.Equal("upload_max_filesize = 128M", ini.Single(l => l.StartsWith("upload_max_filesize")));
     }
 }

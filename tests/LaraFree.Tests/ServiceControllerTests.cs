@@ -1,6 +1,7 @@
 /*
  * ServiceController through stand-ins: a redis-server.exe that stays up, one that fails at once and
- * one that dies later, tools that are not installed, and MariaDB's first start and root password
+ * one that dies later, tools that are not installed, an httpd.exe that fails on its error stream,
+ * and MariaDB's first start and root password
  * against Debian's mariadbd behind mysqld.exe and mariadb-install-db.exe stand-ins.
  */
 using System.Net;
@@ -85,18 +86,42 @@ public class ServiceControllerTests : IAsyncLifetime
     [Fact]
     public async Task Missing_tools_and_unknown_names_are_refused()
     {
+        Assert.Empty(await _services.StartAllAsync());
+        var changes = 0;
+        _services.StatusChanged += () => changes++;
         var r = await _services.StartAsync("mariadb");
         Assert.False(r.Ok);
-        Assert.Contains("mariadb", r.Message);
+        // The Dashboard card reads why from the status.
+        var mariadb = _services.GetStatuses()["mariadb"];
+        Assert.Equal(ServiceState.Error, mariadb.State);
+        Assert.Equal("mariadb is not installed (no active version).", mariadb.Error);
+        Assert.Equal(mariadb.Error, r.Message);
+        Assert.Equal(1, changes);
         // php runs under Apache, so starting it needs Apache.
         r = await _services.StartAsync("php");
         Assert.False(r.Ok);
+        Assert.Equal(r.Message, _services.GetStatuses()["php"].Error);
         Assert.Contains("apache", r.Message);
         r = await _services.StartAsync("nginx");
         Assert.False(r.Ok);
         Assert.Contains("nginx", r.Message);
-        Assert.Empty(await _services.StartAllAsync());
-        Assert.All(_services.GetStatuses().Values, s => Assert.Equal(ServiceState.Stopped, s.State));
+        Assert.Equal(2, changes);
+        Assert.Equal(ServiceState.Stopped, _services.GetStatuses()["redis"].State);
+    }
+
+    [Fact]
+    public async Task Apache_that_exits_at_once_gives_its_error_stream_line_and_php_shows_its_log()
+    {
+        TestEnv.Tool("apache", "2.4", "bin/httpd.exe",
+            "echo 'AH00526: Syntax error on line 22 of httpd-local.conf:' >&2; echo 'Invalid command' >&2; exit 1");
+        var start = await _services.StartAsync("apache");
+        Assert.False(start.Ok);
+        Assert.Equal("Invalid command", _services.GetStatuses()["apache"].Error);
+        Assert.False(File.Exists(LfPaths.LogFile("apache")));
+
+        // php-cgi runs inside Apache, so php's log is Apache's.
+        File.WriteAllText(LfPaths.LogFile("apache"), "[fcgid:warn] PHP Warning: Undefined variable\n");
+        Assert.Equal(new[] { "[fcgid:warn] PHP Warning: Undefined variable" }, _services.GetLogs("php", 200));
     }
 
     [Fact]

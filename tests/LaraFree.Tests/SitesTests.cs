@@ -1,7 +1,7 @@
 /*
  * The Sites page's jobs through VHostManager and SslManager, built as the app builds them: create
- * a site with and without SSL, list, scan and watch www, switch SSL, remove, and the refusals the
- * page shows. mkcert.exe is a stand-in over Debian's mkcert with its own CAROOT and no trust
+ * a site with and without SSL, list, scan and watch www, switch SSL, follow a change of ports,
+ * remove, and the refusals the page shows. mkcert.exe is a stand-in over Debian's mkcert with its own CAROOT and no trust
  * store; the hosts file under C:\Windows cannot be changed here, which is the "by hand" branch.
  */
 using LaraFree.Core;
@@ -97,6 +97,25 @@ public class SitesTests
         Assert.True(ok, msg);
         _config.EnsureDefaultVHost();
         Assert.Contains("SSLEngine on", File.ReadAllText(Path.Combine(LfPaths.VHostDir, "_default.conf")));
+    }
+
+    [Fact]
+    public async Task PortsChange_MovesExistingSitesAndTheDefaultVhost()
+    {
+        Mkcert();
+        Directory.CreateDirectory(Www("shop", "public"));
+        await _vhosts.CreateAsync(new VHostCreateOptions { Name = "shop", Ssl = true });
+
+        _settings.SetSection("ports", new Dictionary<string, object?> { ["apache"] = 8080, ["https"] = 8443 });
+
+        var conf = File.ReadAllText(LfPaths.VHostConf("shop"));
+        Assert.Contains("<VirtualHost *:8080>", conf);
+        Assert.Contains("Redirect permanent / https://shop.test:8443/", conf);
+        Assert.Contains("<VirtualHost *:8443>", conf);
+        var site = _vhosts.List().Single();
+        Assert.True(site.SslEnabled);
+        Assert.Equal(Www("shop", "public"), site.SiteDir);
+        Assert.Contains("<VirtualHost *:8080>", File.ReadAllText(Path.Combine(LfPaths.VHostDir, "_default.conf")));
     }
 
     [Fact]
