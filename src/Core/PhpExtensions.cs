@@ -45,7 +45,8 @@ public static class PhpExtensions
     /// <summary>
     /// Accepts an active <c>extension=X</c> line or a commented-out <c>;extension=X</c>
     /// line. Returns the trimmed extension name, without an inline comment, and whether the
-    /// line was commented out (disabled). Values that contain a path separator or end in ".dll" are skipped.
+    /// line was commented out (disabled). Values that contain a path separator or end in
+    /// ".dll" are skipped.
     /// </summary>
     private static bool TryParseExtensionLine(string line, out string? name, out bool commented)
     {

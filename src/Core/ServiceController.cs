@@ -5,7 +5,8 @@
  * their tool; php has no process of its own (php-cgi runs under Apache's mod_fcgid), so it reports
  * Apache's status and its start, stop and restart act on Apache. Statuses live in memory and
  * StatusChanged is raised after every change of state. The output of mysql, mariadb and redis is
- * appended to logs/<name>.log, while Apache writes that file itself. A database's empty data
+ * appended to logs/<name>.log, while Apache writes that file itself and php's errors land in it. A
+ * start that fails, or finds no installed tool, leaves Error with the reason. A database's empty data
  * folder is initialized before its first start, and once the server accepts connections the root
  * password from the settings is applied.
  */
