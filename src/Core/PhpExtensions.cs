@@ -62,9 +62,7 @@ public static class PhpExtensions
             l = l.Substring("extension=".Length).Trim();
         }
         else return false;
-        // An inline '; comment' ends an unquoted value.
-        int semi = l.IndexOf(';');
-        if (semi >= 0 && !l.StartsWith('"')) l = l[..semi].TrimEnd();
+        l = PhpIniTuner.WithoutInlineComment(l);
         if (l.Length == 0 || l.Contains('\\') || l.Contains('/') || l.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
             return false;
         name = l;

@@ -409,9 +409,9 @@ namespace LaraFree.Core
 
         /// <summary>
         /// Splits 'key = value' after removing one leading ';' or '//' marker, which sets
-        /// commented; '; extension = gd' gives extension, gd, true. An unquoted value ends at an
-        /// inline ';' comment, while a quoted one such as "N;/path" stays whole. A line with no '='
-        /// or with '=' first returns false, leaving key and value null.
+        /// commented; '; extension = gd' gives extension, gd, true. The value drops an inline
+        /// comment (WithoutInlineComment). A line with no '=' or with '=' first returns false,
+        /// leaving key and value null.
         /// </summary>
         private static bool TryParseDirective(string line, out string key, out string value, out bool commented)
         {
@@ -424,10 +424,18 @@ namespace LaraFree.Core
             var eq = t.IndexOf('=');
             if (eq <= 0) return false;
             key = t[..eq].Trim();
-            value = t[(eq + 1)..].Trim();
-            int semi = value.IndexOf(';');
-            if (semi >= 0 && !value.StartsWith('"')) value = value[..semi].TrimEnd();
+            value = WithoutInlineComment(t[(eq + 1)..].Trim());
             return key.Length > 0;
+        }
+
+        /// <summary>
+        /// An unquoted value ends at an inline ';' comment; a quoted one such as "N;/path" stays
+        /// whole. PhpExtensions reads extension lines by the same rule.
+        /// </summary>
+        internal static string WithoutInlineComment(string value)
+        {
+            int semi = value.IndexOf(';');
+            return semi >= 0 && !value.StartsWith('"') ? value[..semi].TrimEnd() : value;
         }
 
         private static bool ValueEq(string a, string b) =>
