@@ -66,20 +66,23 @@ namespace LaraFree.Core
         private static bool WriteHosts(List<string> lines, List<string> block)
         {
             var newLines = new List<string>(lines);
+            // Blank lines left at the end, where the old block stood, give way to the one below.
+            while (newLines.Count > 0 && string.IsNullOrWhiteSpace(newLines[^1])) newLines.RemoveAt(newLines.Count - 1);
             newLines.Add("");
             newLines.Add(BeginMark);
             newLines.AddRange(block);
             newLines.Add(EndMark);
 
-            // The temp file is limited to the current user and SYSTEM before any content goes into
-            // it. If any of those steps throws, the fallback writes the same text without a BOM
-            // and without the custom ACL.
+            // The temp file is limited to the current user and SYSTEM, with inherited rules cut
+            // off, before any content goes into it. If any of those steps throws, the fallback
+            // writes the same text without a BOM and without the custom ACL.
             string tmp = Path.Combine(LfPaths.Tmp, "hosts.larafree.tmp");
             try
             {
 
                 Directory.CreateDirectory(LfPaths.Tmp);
                 var acl = new FileSecurity();
+                acl.SetAccessRuleProtection(true, false);
                 acl.AddAccessRule(new FileSystemAccessRule(
                         WindowsIdentity.GetCurrent().Name, FileSystemRights.FullControl,
                         InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));

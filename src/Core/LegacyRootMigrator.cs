@@ -1,7 +1,8 @@
 /*
  * Moves the listed top-level runtime entries from the legacy root into the new root in one pass.
  * It does nothing when the roots are the same, the legacy folder is missing or holds no real data,
- * or the target already has data. A lock file in the target stops two instances migrating at once.
+ * or the target already has data that no earlier migration put there. A lock file in the target
+ * stops two instances migrating at once.
  * Each entry is moved whole; a failed move is logged and retried on the next start, and
  * migration.log in the target records the run. The public entry point turns any unexpected
  * exception into a failure report and a false result.
@@ -82,8 +83,9 @@ public static class LegacyRootMigrator
             report = null; return false;
         }
 
-        // Never clobber data that is already at the destination.
-        if (HasData(target)) { report = $"Migration skipped: {target} already contains LaraFree data."; return false; }
+        // Never clobber data that is already at the destination; a root that holds our own log
+        // is one an earlier run moved into, and what that run could not move is tried again.
+        if (HasData(target) && !File.Exists(Path.Combine(target, LogFileName))) { report = $"Migration skipped: {target} already contains LaraFree data."; return false; }
 
         // TryAcquireLock creates the target folder if needed, so the target can exist afterwards
         // even when nothing was moved.
@@ -122,9 +124,10 @@ public static class LegacyRootMigrator
                 }
             }
 
-            // The marker is path-dependent and would lie about the new root. It is rewritten on the
-            // next launch once the root is writable.
-            try { File.Delete(Path.Combine(target, ".setup_complete")); } catch { }
+            // A moved marker is path-dependent and would lie about the new root. It is rewritten on
+            // the next launch once the root is writable.
+            if (lines.Contains("moved  .setup_complete"))
+                try { File.Delete(Path.Combine(target, ".setup_complete")); } catch { }
 
             // Written even when nothing moved, replacing any earlier migration.log in the target.
             File.WriteAllLines(Path.Combine(target, LogFileName), lines);

@@ -308,25 +308,26 @@ public static class PackageCatalog
         if (missing.Count > 0)
         {
             var rebuilt = new List<(string Text, string Ending)>(lines.Count + missing.Count);
+            var fallbackEnding = lines.LastOrDefault(l => l.Ending.Length > 0).Ending ?? Environment.NewLine;
             var current = ""; // section of the user's catalog the loop is in
             foreach (var l in lines)
             {
                 var trimmed = l.Text.Trim();
                 // New pins for a section go just before that section's --- line and reuse its
-                // ending; removing the section from missing stops a later --- under the same
-                // header from inserting them twice.
+                // ending (the file's own when that --- ends the file without one); removing the
+                // section from missing stops a later --- under the same header from inserting them
+                // twice.
                 if (trimmed.StartsWith('#'))
                     current = trimmed[1..].Trim();
                 else if (trimmed == "---" &&
                          missing.TryGetValue(current, out var add))
                 {
-                    foreach (var p in add) rebuilt.Add((p.Line, l.Ending));
+                    foreach (var p in add) rebuilt.Add((p.Line, l.Ending.Length > 0 ? l.Ending : fallbackEnding));
                     missing.Remove(current);
                 }
                 rebuilt.Add(l);
             }
             // Sections the user's catalog lacks are appended at the end with their header and pins.
-            var fallbackEnding = lines.LastOrDefault(l => l.Ending.Length > 0).Ending ?? Environment.NewLine;
             foreach (var kv in missing)
             {
                 // A blank line separates the appended block from non-blank text before it, and the
@@ -343,10 +344,11 @@ public static class PackageCatalog
         }
 
         // Ledger update: every shipped key now belongs to the user's current catalog.
-        if (settings != null && (added || known.Count == 0))
+        if (settings != null && shipped.Any(p => !known.Contains(p.Key)))
         {
-            // The ledger is rewritten when pins were added or when it was empty, which on first
-            // use seeds it with the user's present keys plus all shipped keys.
+            // The ledger is rewritten when it lacks a shipped key (pins were added, a repaired pin
+            // took a new key, or it was empty), which on first use seeds it with the user's
+            // present keys plus all shipped keys.
             settings.Set("catalog", "knownKeys",
                 string.Join(';', present.Concat(shipped.Select(p => p.Key)).Distinct(StringComparer.OrdinalIgnoreCase)));
             settings.Save();

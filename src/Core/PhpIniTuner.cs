@@ -226,18 +226,17 @@ namespace LaraFree.Core
         }
 
         /// <summary>
-        /// Already satisfied keys are left alone. Otherwise a commented line for the key is
-        /// preferred over an active one holding another value, and the chosen line is rewritten as
+        /// Already satisfied keys are left alone. Otherwise an active line holding another value is
+        /// preferred over a commented line for the key, and the chosen line is rewritten as
         /// 'key = value'. With neither, nothing changes here and the block supplies the directive.
         /// </summary>
         private void EnsureDirective(string key, string value, List<string> lines)
         {
             if (SatisfiedIn(lines, key, value)) return;
 
-            var commented = FindCommentedDirective(lines, key);
-            var activeIdx = commented >= 0 ? -1 : IndexOf(lines, l =>
+            var activeIdx = IndexOf(lines, l =>
                 TryParseDirective(l, out var k, out _, out var c) && !c && k.Equals(key, StringComparison.OrdinalIgnoreCase));
-            var target = commented >= 0 ? commented : activeIdx;
+            var target = activeIdx >= 0 ? activeIdx : FindCommentedDirective(lines, key);
             if (target < 0) return;
             var indent = IndentOf(lines[target]);
             lines[target] = indent + $"{key} = {value}";
@@ -374,14 +373,14 @@ namespace LaraFree.Core
                 foreach (var a in args) psi.ArgumentList.Add(a);
                 using var proc = Process.Start(psi);
                 if (proc == null) return "";
-                var stdout = proc.StandardOutput.ReadToEnd();
-                proc.StandardError.ReadToEnd();
+                var stdout = proc.StandardOutput.ReadToEndAsync();
+                proc.StandardError.ReadToEndAsync();
                 if (!proc.WaitForExit(15_000))
                 {
                     try { proc.Kill(); } catch { }
                     return "";
                 }
-                return stdout;
+                return stdout.Result;
             }
             catch
             {

@@ -54,17 +54,30 @@ public class ConfigViewModel : ViewModelBase
     private async Task LoadFilesAsync()
     {
         // Setting `SelectedFile` to null triggers its loader, but `LoadContentAsync` returns at
-        // once for null.
+        // once for null. A list that arrives after the service changed again is dropped, and the
+        // one kept replaces whatever an overlapping load added.
+        var service = SelectedService;
         Files.Clear(); SelectedFile = null; Content = "";
-        try { foreach (var f in await _bridge.ConfigList(SelectedService)) Files.Add(f); }
+        try
+        {
+            var files = await _bridge.ConfigList(service);
+            if (service != SelectedService) return;
+            Files.Clear();
+            foreach (var f in files) Files.Add(f);
+        }
         catch (Exception ex) { Status = ex.Message; }
     }
 
     private async Task LoadContentAsync()
     {
-        if (SelectedFile == null) return;
-        Content = await _bridge.ConfigRead(SelectedService, SelectedFile.Name);
-        Status = "Loaded " + SelectedFile.Name;
+        // A read that arrives after another file or service was picked is dropped, so Save never
+        // writes one file's text into another.
+        var file = SelectedFile;
+        if (file == null) return;
+        var text = await _bridge.ConfigRead(SelectedService, file.Name);
+        if (file != SelectedFile) return;
+        Content = text;
+        Status = "Loaded " + file.Name;
     }
 
     private async Task SaveAsync()

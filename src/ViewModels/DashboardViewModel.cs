@@ -40,7 +40,8 @@ public class DashboardViewModel : ViewModelBase
             System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => Apply(statuses)));
         _bridge.ServiceStatusChanged += _statusHandler;
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        _timer.Tick += async (_, _) => await RefreshAsync();
+        // A failed poll is skipped; the next tick asks again.
+        _timer.Tick += async (_, _) => { try { await RefreshAsync(); } catch { } };
         _timer.Start();
         Fire(() => RefreshAsync());
     }

@@ -263,6 +263,9 @@ public class InstallerViewModel : ViewModelBase
     /// until the first install sets it.
     /// </summary>
     private string _lastDomain = "";
+    /// <summary>The last install's site name (its folder under www) and SSL choice.</summary>
+    private string _lastName = "";
+    private bool _lastSsl;
 
     public AsyncRelayCommand InstallCommand { get; }
     public AsyncRelayCommand CheckDepsCommand { get; }
@@ -287,18 +290,17 @@ public class InstallerViewModel : ViewModelBase
         OpenSiteCommand = new RelayCommand(() =>
         {
             if (_lastDomain.Length == 0) return;
-            // UseShellExecute hands the https URL to the system's default handler; if the launch
-            // fails, an error line goes into this page's log.
-            try { Process.Start(new ProcessStartInfo("https://" + _lastDomain) { UseShellExecute = true }); }
+            // UseShellExecute hands the URL (https when the install asked for SSL) to the system's
+            // default handler; if the launch fails, an error line goes into this page's log.
+            try { Process.Start(new ProcessStartInfo((_lastSsl ? "https://" : "http://") + _lastDomain) { UseShellExecute = true }); }
             catch (Exception ex) { ReportError(new Exception(_lastDomain + " did not open - " + ex.Message)); }
         });
 
         OpenFolderCommand = new RelayCommand(() =>
         {
             if (_lastDomain.Length == 0) return;
-            // Takes the text before the first dot of the domain, so "blog.test" opens the folder
-            // blog under LfPaths.Www through the bridge.
-            Fire(() => bridge.AppOpenPath(Path.Combine(LfPaths.Www, _lastDomain.Split('.')[0])));
+            // Opens the installed site's folder, www\<name>, through the bridge.
+            Fire(() => bridge.AppOpenPath(Path.Combine(LfPaths.Www, _lastName)));
         });
 
         GoToolsCommand = new RelayCommand(() => _navigate?.Invoke("/tools"));
@@ -352,9 +354,10 @@ public class InstallerViewModel : ViewModelBase
     private async Task InstallAsync()
     {
         var name = SiteName.Trim().ToLowerInvariant();
-        // " Blog " becomes "blog" and the domain "blog.test"; a name already ending in ".test" is
-        // kept as it is.
-        _lastDomain = name.EndsWith(".test") ? name : name + ".test";
+        // " Blog " becomes "blog" and the domain "blog.test", as the site is made.
+        _lastDomain = name + ".test";
+        _lastName = name;
+        _lastSsl = UseSsl;
         // Clearing first hides the previous install's result while this one runs.
         ResultText = "";
         IsBusy = true;

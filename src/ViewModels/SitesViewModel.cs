@@ -268,10 +268,10 @@ public class SitesViewModel : ViewModelBase
 
     public async Task LoadAsync()
     {
-        // The list is cleared before the await and stays empty during the call; fresh cards each
-        // time also reset every toggle to the bridge's state.
-        Sites.Clear();
+        // The list is cleared after the await, together with the refill, so overlapping reloads
+        // each replace it; fresh cards each time also reset every toggle to the bridge's state.
         var list = await _bridge.VHostsList();
+        Sites.Clear();
         foreach (var vh in list) Sites.Add(new SiteVm(this, _bridge, vh));
         Raise(nameof(NoSites));
         Raise(nameof(ApacheDownBanner));

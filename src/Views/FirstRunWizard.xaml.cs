@@ -30,8 +30,8 @@ public partial class FirstRunWizard : Window
     /// handler uses a null-conditional call.
     /// </summary>
     private CancellationTokenSource? _cts;
-    // index -> (key, size MB, download start) for per-package timing lines
-    private readonly Dictionary<int, (string Key, double Mb, DateTime Start)> _pkgInfo = new();
+    // index -> (key, size MB, first and last report) for per-package timing lines
+    private readonly Dictionary<int, (string Key, double Mb, DateTime Start, DateTime End)> _pkgInfo = new();
 
     private App App => (App)Application.Current;
 
@@ -126,12 +126,11 @@ public partial class FirstRunWizard : Window
         {
             if (!_pkgInfo.TryGetValue(p.Index, out var info))
             {
-                info = (p.Key, 0, DateTime.Now);
-                _pkgInfo[p.Index] = info;
+                info = (p.Key, 0, DateTime.Now, DateTime.Now);
                 AddLine($"[{p.Index}/{p.Count}] {p.Key} … downloading");
             }
-            if (p.Phase == "download" && p.Total > 0)
-                _pkgInfo[p.Index] = (info.Key, p.Total / 1e6, info.Start);
+            if (p.Phase == "download" && p.Total > 0) info.Mb = p.Total / 1e6;
+            _pkgInfo[p.Index] = (info.Key, info.Mb, info.Start, DateTime.Now);
             if (p.Phase == "extract") AddLine($"[{p.Index}/{p.Count}] {p.Key} … extracting");
             // Each package gets an equal share of the bar, split 80% for download and 20% for
             // extraction. For example, package 2 of 4 halfway through extraction gives within =
@@ -144,6 +143,8 @@ public partial class FirstRunWizard : Window
         // The `finally` block restores the buttons even if `InstallAsync` throws.
         try { results = await App.Packages.InstallAsync(wanted, progress, _cts.Token); }
         finally { SetBusyUi(false, showCancel: false); }
+        // Closed while installing: the run was cancelled and there is no window left to report to.
+        if (!IsVisible) return;
 
         int ok = 0, fail = 0, cancelled = 0;
         for (int i = 0; i < results.Count; i++)
@@ -322,12 +323,13 @@ public partial class FirstRunWizard : Window
     {
         // The prompt appears only for a user-initiated close, not while the app is quitting or
         // after Finish. Answering No cancels the close; answering Yes marks setup complete just as
-        // Finish does.
+        // Finish does, and cancels a running install.
         if (!App.IsQuitting && !_finishing)
         {
             var res = MessageBox.Show(this, "Close the first-run wizard and open the main window?\r\n(You can still install packages from the wizard or the Tools page.)",
                 "First Run", MessageBoxButton.YesNo, MessageBoxImage.Question);
             if (res != MessageBoxResult.Yes) { e.Cancel = true; return; }
+            _cts?.Cancel();
             File.WriteAllText(LfPaths.SetupComplete, DateTime.UtcNow.ToString("O"));
             App.ShowMainWindow();
         }
@@ -335,12 +337,11 @@ public partial class FirstRunWizard : Window
     }
 
     /// <summary>
-    /// The elapsed time runs from the first progress report for that index to the moment the
-    /// summary line is written.
+    /// The elapsed time runs from the first progress report for that index to its last one.
     /// </summary>
-    private static string OutcomeText(InstallOutcome o, (string Key, double Mb, DateTime Start) info) => o.State switch
+    private static string OutcomeText(InstallOutcome o, (string Key, double Mb, DateTime Start, DateTime End) info) => o.State switch
     {
-        InstallOutcomeState.Installed => $"done ({info.Mb:F1} MB, {(DateTime.Now - info.Start).TotalSeconds:F1} s)",
+        InstallOutcomeState.Installed => $"done ({info.Mb:F1} MB, {(info.End - info.Start).TotalSeconds:F1} s)",
         InstallOutcomeState.Failed => "FAILED: " + o.Message,
         _ => "cancelled",
     };

@@ -95,7 +95,8 @@ public class ConfigTests
     [Fact]
     public void PhpSettings_ReachTheActivePhpIni()
     {
-        var dir = Php("display_errors = Off\n;memory_limit = 128M\npost_max_size = 8M\n");
+        var dir = Php("display_errors = Off\n;memory_limit = 128M\npost_max_size = 8M\n" +
+            ";session.save_path = \"/tmp\"\nsession.save_path = \"/old/php-sessions\"\n");
         var iniPath = Path.Combine(dir, "php.ini");
 
         // The defaults: in place where php.ini names the directive, else in LaraFree's block.
@@ -103,6 +104,8 @@ public class ConfigTests
         var ini = File.ReadAllLines(iniPath);
         Assert.Equal(new[] { "display_errors = On", "memory_limit = 256M", "post_max_size = 64M" }, ini[..3]);
         Assert.Contains("upload_max_filesize = 64M", ini[3..]);
+        // An active line with an old value is the one rewritten, not a commented mention above it.
+        Assert.Equal($"session.save_path = \"{LfPaths.Fwd(Path.Combine(LfPaths.Data, "php-sessions"))}\"", ini[4]);
 
         _settings.SetSection("php", new Dictionary<string, object?>
         { ["displayErrors"] = false, ["memoryLimit"] = "512M", ["uploadMaxSize"] = "128M" });

@@ -67,6 +67,14 @@ public class StartupTests
         Assert.False(LegacyRootMigrator.MigrateIfNeeded(LfPaths.Root, legacy, out report));
         Assert.StartsWith("Migration skipped", report);
         Assert.True(Directory.Exists(Path.Combine(legacy, "www")));
+        // After an earlier run of ours (its log in the new root), a next start moves what that run
+        // could not, and keeps the new root's setup marker.
+        File.WriteAllText(Path.Combine(legacy, "settings.json"), "{}");
+        File.WriteAllText(Path.Combine(LfPaths.Root, LegacyRootMigrator.LogFileName), "FAILED settings.json");
+        File.WriteAllText(LfPaths.SetupComplete, "");
+        Assert.True(LegacyRootMigrator.MigrateIfNeeded(LfPaths.Root, legacy, out report));
+        Assert.True(File.Exists(Path.Combine(LfPaths.Root, "settings.json")));
+        Assert.True(File.Exists(LfPaths.SetupComplete));
         // The legacy root itself in use as the root (the fallback) moves nothing.
         Assert.False(LegacyRootMigrator.MigrateIfNeeded(legacy, Path.Combine(TestEnv.Root, ".", "old-home"), out report));
         Assert.Null(report);
@@ -124,6 +132,12 @@ public class StartupTests
             + "PHP-7.4=https://example.invalid/php-7.4.zip\r\n"
             + ShippedLine("PHP-8.3") + "\r\n" + ShippedLine("PHP-8.2") + "\r\n---\r\n"
             + string.Join("\r\n", others).Replace("---\r\n#", "---\r\n\r\n#") + "\r\n";
+        Assert.Equal(expected, File.ReadAllText(LfPaths.PackagesConf));
+        // A user file whose last --- has no line ending gets the same pins on lines of their own.
+        TestEnv.Reset();
+        File.WriteAllText(LfPaths.PackagesConf,
+            $"# PHP\r\nPHP-8.4={DeadPhp84}\r\nPHP-7.4=https://example.invalid/php-7.4.zip\r\n---");
+        PackageCatalog.EnsureCatalogCurrent(new SettingsManager());
         Assert.Equal(expected, File.ReadAllText(LfPaths.PackagesConf));
 
         // A shipped pin the user then deletes stays deleted on the next start.
