@@ -64,7 +64,8 @@ public class ServiceControllerTests : IAsyncLifetime
     [Fact]
     public async Task A_process_that_exits_ends_in_error_with_its_last_line()
     {
-        TestEnv.Tool("redis", "7.2", "redis-server.exe", "echo starting; echo 'Bind failed: port in use' >&2; exit 1");
+        // Its two lines go out on two pipes; the pause keeps their order in the log.
+        TestEnv.Tool("redis", "7.2", "redis-server.exe", "echo starting; sleep 0.3; echo 'Bind failed: port in use' >&2; exit 1");
         var start = await _services.StartAsync("redis");
         Assert.False(start.Ok);
         Assert.Contains("Bind failed: port in use", start.Message);
