@@ -304,7 +304,6 @@ public static class PackageCatalog
             .Where(p => !present.Contains(p.Key) && !known.Contains(p.Key))
             .GroupBy(p => p.Section, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-        var added = missing.Count > 0;
         if (missing.Count > 0)
         {
             var rebuilt = new List<(string Text, string Ending)>(lines.Count + missing.Count);

@@ -263,8 +263,7 @@ public class InstallerViewModel : ViewModelBase
     /// until the first install sets it.
     /// </summary>
     private string _lastDomain = "";
-    /// <summary>The last install's site name (its folder under www) and SSL choice.</summary>
-    private string _lastName = "";
+    /// <summary>The last install's SSL choice.</summary>
     private bool _lastSsl;
 
     public AsyncRelayCommand InstallCommand { get; }
@@ -299,8 +298,9 @@ public class InstallerViewModel : ViewModelBase
         OpenFolderCommand = new RelayCommand(() =>
         {
             if (_lastDomain.Length == 0) return;
-            // Opens the installed site's folder, www\<name>, through the bridge.
-            Fire(() => bridge.AppOpenPath(Path.Combine(LfPaths.Www, _lastName)));
+            // Drops the domain's ".test", so "my.blog.test" opens the folder my.blog under
+            // LfPaths.Www through the bridge.
+            Fire(() => bridge.AppOpenPath(Path.Combine(LfPaths.Www, Path.GetFileNameWithoutExtension(_lastDomain))));
         });
 
         GoToolsCommand = new RelayCommand(() => _navigate?.Invoke("/tools"));
@@ -356,7 +356,6 @@ public class InstallerViewModel : ViewModelBase
         var name = SiteName.Trim().ToLowerInvariant();
         // " Blog " becomes "blog" and the domain "blog.test", as the site is made.
         _lastDomain = name + ".test";
-        _lastName = name;
         _lastSsl = UseSsl;
         // Clearing first hides the previous install's result while this one runs.
         ResultText = "";
