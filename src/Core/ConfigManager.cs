@@ -53,7 +53,6 @@ namespace LaraFree.Core
             BuildApache();
             PhpIniTuner.EnsureForActiveVersion(_registry, _settings);
             BuildDbIni("mysql");
-            BuildDbIni("mysql");
             BuildDbIni("mariadb");
             BuildRedisConf();
             EnsureDefaultSite();
@@ -208,7 +207,7 @@ namespace LaraFree.Core
         public string BuildVhostConf(string name, string domain, string siteDir, bool ssl)
         {
             string doc = LfPaths.Fwd(siteDir);
-            string logs2 = LfPaths.Fwd(LfPaths.Logs);
+            string logs = LfPaths.Fwd(LfPaths.Logs);
             int port = _settings.Get<int>("ports", "apache", 80);
             int sslPort = _settings.Get<int>("ports", "https", 443);
 
@@ -223,8 +222,8 @@ namespace LaraFree.Core
         Require all granted
     </Directory>
     DirectoryIndex index.php index.html index.htm
-    ErrorLog ""{logs2}/{domain}-error.log""
-    CustomLog ""{logs2}/{domain}-access.log"" common
+    ErrorLog ""{logs}/{domain}-error.log""
+    CustomLog ""{logs}/{domain}-access.log"" common
 </VirtualHost>";
             }
 
@@ -247,8 +246,8 @@ namespace LaraFree.Core
         Require all granted
     </Directory>
     DirectoryIndex index.php index.html index.htm
-    ErrorLog ""{logs2}/{domain}-error.log""
-    CustomLog ""{logs2}/{domain}-access.log"" common
+    ErrorLog ""{logs}/{domain}-error.log""
+    CustomLog ""{logs}/{domain}-access.log"" common
 </VirtualHost>";
         }
 

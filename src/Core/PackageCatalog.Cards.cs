@@ -243,7 +243,7 @@ public static class PackageCatalog
     /// An entry whose key equals the first field and whose URL equals the second is rewritten to
     /// the shipped line stored under the third key, which may differ from the old key.
     /// </summary>
-    private static readonly (string Section, string OldUrl, string NewKey)[] DeadPins =
+    private static readonly (string OldKey, string OldUrl, string NewKey)[] DeadPins =
     {
         ("Apache-2.4.68",  "https://www.apachelounge.com/download/VS18/binaries/httpd-2.4.68-260827-Win64-VS18.zip", "Apache-2.4.70"),
         ("PHP-8.4",        "https://windows.php.net/downloads/releases/archives/php-8.4.12-nts-Win32-vs17-x64.zip",   "PHP-8.4"),
@@ -390,10 +390,10 @@ public static class PackageCatalog
             if (eq <= 0) continue;
             var key = line[..eq].Trim();
             var url = line[(eq + 1)..].Trim();
-            // DeadPins.Section is compared with the line's key; with no match FirstOrDefault
+            // DeadPins.OldKey is compared with the line's key; with no match FirstOrDefault
             // returns a default tuple whose NewKey is null, so the line is skipped.
             var dead = DeadPins.FirstOrDefault(p =>
-                string.Equals(p.Section, key, StringComparison.OrdinalIgnoreCase)
+                string.Equals(p.OldKey, key, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(p.OldUrl, url, StringComparison.OrdinalIgnoreCase));
             if (dead.NewKey == null || !shipped.TryGetValue(dead.NewKey, out var replacement)) continue;
             // The user's leading star is kept and the shipped line's own star dropped, so key and

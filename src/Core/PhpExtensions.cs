@@ -28,7 +28,7 @@ public static class PhpExtensions
         var byName = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         // php.ini may list the same extension more than once, e.g. once active and once
         // commented out. De-dupe by OR'ing the enabled flag across every line for the same name.
-        foreach (var raw in System.IO.File.ReadAllLines(phpIni))
+        foreach (var raw in File.ReadAllLines(phpIni))
         {
             if (!TryParseExtensionLine(raw, out var name, out var commented)) continue;
             var enabled = !commented; // active line = enabled
@@ -94,15 +94,15 @@ public static class PhpExtensions
     /// Persists the per-extension state and re-runs the php.ini tuning for the active
     /// PHP version (see PhpIniTuner.EnsureForActiveVersion).
     /// </summary>
-    public static (bool Ok, string Message, string? PhpDir) Apply(BinaryRegistry registry, SettingsManager settings, IDictionary<string, bool> state)
+    public static (bool Ok, string Message, string? PhpVersion) Apply(BinaryRegistry registry, SettingsManager settings, IDictionary<string, bool> state)
     {
-        var dir = registry.GetActive(SettingsSection);
-        if (dir is null) return (false, "No active PHP version - install PHP first.", null);
+        var version = registry.GetActive("php");
+        if (version is null) return (false, "No active PHP version - install PHP first.", null);
         try
         {
             SetUserState(settings, state);
             PhpIniTuner.EnsureForActiveVersion(registry, settings);
-            return (true, "php.ini updated (" + dir + ").", dir);
+            return (true, "php.ini updated (" + version + ").", version);
         }
         catch (Exception ex) { return (false, "php.ini update failed: " + ex.Message, null); }
     }
@@ -110,7 +110,7 @@ public static class PhpExtensions
     public static void SetUserState(SettingsManager settings, IDictionary<string, bool> state)
     {
         var obj = new JsonObject();
-        foreach (var kv in state) obj[kv.Key] = (JsonNode)kv.Value;
+        foreach (var kv in state) obj[kv.Key] = kv.Value;
         settings.Set(SettingsSection, SettingsKey, obj);
         settings.Save();
     }

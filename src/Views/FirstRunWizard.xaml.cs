@@ -182,9 +182,9 @@ public partial class FirstRunWizard : Window
             if (!CaFileExists())
             {
                 AddLine("Installing local CA… (if a 'Security Warning' dialog appears, please click Yes)");
-                var (capOk, capMsg) = await App.Ssl.InstallCaAsync();
+                var (caOk, caMsg) = await App.Ssl.InstallCaAsync();
                 // The outcome is judged from the trust store and then the CA file on disk, not
-                // from `capOk`; `capMsg` is shown only when `capOk` is false.
+                // from `caOk`; `caMsg` is shown only when `caOk` is false.
                 if (CaInStore())
                     AddLine("✔ local CA installed and trusted in Windows.");
                 else if (CaFileExists())
@@ -193,7 +193,7 @@ public partial class FirstRunWizard : Window
                     AddLine("  certificates until it is. Retry later from the Sites page (SSL toggle), or re-run this wizard.");
                 }
                 else
-                    AddLine("✘ local CA install failed" + (capOk ? "" : ": " + capMsg.Trim()) + " - retry from the Sites page (SSL toggle), or re-run this wizard.");
+                    AddLine("✘ local CA install failed" + (caOk ? "" : ": " + caMsg.Trim()) + " - retry from the Sites page (SSL toggle), or re-run this wizard.");
             }
             // This also runs when the CA already existed, so a missing certificate is generated on
             // every check while the CA file is present.
