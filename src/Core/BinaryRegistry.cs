@@ -24,15 +24,11 @@ namespace LaraFree.Core
         /// </summary>
         public static readonly string[] Tools = new[] { "apache", "php", "mysql", "mariadb", "redis", "node", "mkcert", "composer" };
 
-
         /// <summary>
         /// Tools whose single file sits directly in ToolBin(tool) with no version subfolder; every
         /// public method checks this set before anything else.
         /// </summary>
         private static readonly HashSet<string> FlatExeTools = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Mkcert, Composer };
-
-
-
 
         /// <summary>
         /// The file whose presence proves that a folder holds a usable install; it is also the
@@ -52,7 +48,6 @@ namespace LaraFree.Core
                 ["mkcert"]   = "mkcert.exe",
                 ["composer"] = "composer.phar"
             };
-
 
         public static bool IsFlatExe(string tool) => FlatExeTools.Contains(tool);
 
@@ -78,7 +73,6 @@ namespace LaraFree.Core
 
             if (IsFlatExe(tool))
             {
-
                 string exe = MarkerExe[tool];
                 if (File.Exists(Path.Combine(dir, exe)))
                     list.Add(exe);
@@ -96,7 +90,6 @@ namespace LaraFree.Core
             }
             return list.OrderBy(x => x).ToList();
         }
-
 
         /// <summary>
         /// Resolves the active version and repairs the marker file along the way. A stale or empty
@@ -121,7 +114,6 @@ namespace LaraFree.Core
             // not inherit it; a failed delete is ignored.
             if (avail.Count == 0)
             {
-
                 if (File.Exists(marker)) { try { File.Delete(marker); } catch { } }
                 return null;
             }
@@ -132,7 +124,6 @@ namespace LaraFree.Core
             if (string.IsNullOrEmpty(selected) ||
                 !avail.Any(v => string.Equals(v, selected, StringComparison.OrdinalIgnoreCase)))
             {
-
                 if (!string.IsNullOrEmpty(selected))
                 {
                     try { File.Delete(marker); } catch { }
@@ -151,7 +142,6 @@ namespace LaraFree.Core
             }
             else
             {
-
                 // Returns the folder's own spelling rather than the marker's, because the match is
                 // case-insensitive.
                 selected = avail.First(v => string.Equals(v, selected, StringComparison.OrdinalIgnoreCase));
@@ -169,7 +159,6 @@ namespace LaraFree.Core
         {
             if (IsFlatExe(tool))
             {
-
                 return;
             }
 
@@ -270,8 +259,6 @@ namespace LaraFree.Core
         /// </summary>
         public ServiceResult Remove(string tool, string? version)
         {
-
-
             if (IsFlatExe(tool))
             {
                 string exePath = Path.Combine(LfPaths.ToolBin(tool), MarkerExe[tool]);

@@ -79,7 +79,6 @@ namespace LaraFree.Core
             string tmp = Path.Combine(LfPaths.Tmp, "hosts.larafree.tmp");
             try
             {
-
                 Directory.CreateDirectory(LfPaths.Tmp);
                 var acl = new FileSecurity();
                 acl.SetAccessRuleProtection(true, false);
@@ -124,6 +123,5 @@ namespace LaraFree.Core
             }
             catch { return false; }
         }
-
     }
 }

@@ -136,7 +136,6 @@ namespace LaraFree.Core
             foreach (var ext in Extensions)
                 if (!UserDisabled(userExtensions, ext) && !SatisfiedIn(lines, "extension", ext))
                     block.Add($"extension={ext}");
-#pragma warning disable CS8602
             // User-only extensions are appended only when enabled, not already active, and named
             // somewhere in the file on an extension line, commented or not; a name the file never
             // mentions is skipped.
@@ -147,7 +146,6 @@ namespace LaraFree.Core
                         && !SatisfiedIn(lines, "extension", kv.Key)
                         && ExtensionKnown(lines, kv.Key))
                         block.Add($"extension={kv.Key}");
-#pragma warning restore CS8602
             foreach (var (key, value) in Directives)
                 if (!SatisfiedIn(lines, key, value))
                     block.Add($"{key} = {value}");

@@ -29,8 +29,8 @@ public class NavItem : ViewModelBase
 public class ServiceDot : ViewModelBase
 {
     public string Label { get; }
-    private System.Windows.Media.Brush _dot = Frozen("#4b5563");
-    public System.Windows.Media.Brush Dot { get => _dot; set => Set(ref _dot, value); }
+    private Brush _dot = Frozen("#4b5563");
+    public Brush Dot { get => _dot; set => Set(ref _dot, value); }
 
     public ServiceDot(string label) => Label = label;
 
@@ -46,10 +46,9 @@ public class ServiceDot : ViewModelBase
         _ => Frozen("#4b5563")
     };
 
-    private static System.Windows.Media.Brush Frozen(string hex)
+    private static Brush Frozen(string hex)
     {
-        var b = new System.Windows.Media.SolidColorBrush(
-            (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+        var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         b.Freeze();
         return b;
     }

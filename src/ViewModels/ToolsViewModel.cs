@@ -53,7 +53,6 @@ public class ToolVersionVm : ViewModelBase
         _ => "Not installed",
     };
 
-
     /// <summary>The bin\&lt;tool&gt;\ subfolder this version unpacks to.</summary>
     public string FolderName => Version ?? "";
 
@@ -271,7 +270,7 @@ public class ToolCardVm : ViewModelBase
         Group = card.Group;
         Blurb = card.Blurb;
         ManagedService = card.ManagedService;
-        CatalogPath = Path.Combine(LfPaths.ToolBin(card.Tool));
+        CatalogPath = LfPaths.ToolBin(card.Tool);
 
         ToggleCommand = new RelayCommand(() => IsExpanded = !IsExpanded);
         InstallDefaultCommand = new RelayCommand(() =>
@@ -368,7 +367,7 @@ public class ToolCardVm : ViewModelBase
         var active = Rows.FirstOrDefault(r => r.State == PackageInstallState.Active);
         if (active is null) return "";
         // A package's catalog version is used as-is whenever it is non-empty.
-        var label = active.Pkg is not null ? PackageCatalog.KeyVersion(active.Pkg!) : "";
+        var label = active.Pkg is not null ? PackageCatalog.KeyVersion(active.Pkg) : "";
         if (!string.IsNullOrEmpty(label)) return " " + label;
         // For example, with Tool "php" and Version "php-8.3.1", the prefix strip gives "-8.3.1",
         // TrimStart gives "8.3.1", and the suffix becomes " 8.3.1".
@@ -397,16 +396,12 @@ public class InstallQueueVm : ViewModelBase
     private string _title = "";
     private string _detail = "";
     private double _percent;
-    private bool _active;
+    private bool _isVisible;
 
     public string Title { get => _title; set => Set(ref _title, value); }
     public string Detail { get => _detail; set => Set(ref _detail, value); }
     public double Percent { get => _percent; set => Set(ref _percent, value); }
-    /// <summary>
-    /// The property is backed by _active, and the extra Raise repeats the notification that Set
-    /// already sends on a change.
-    /// </summary>
-    public bool IsVisible { get => _active; set { if (Set(ref _active, value)) Raise(nameof(IsVisible)); } }
+    public bool IsVisible { get => _isVisible; set => Set(ref _isVisible, value); }
 }
 
 /// <summary>One group heading + its tool cards (Tools dialog body).</summary>

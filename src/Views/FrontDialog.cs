@@ -7,7 +7,7 @@ using System.Windows;
 namespace LaraFree.Views;
 
 /// <summary>
-/// Hardening: borderless/tray apps (where Start -> ShowMainWindow is broken) end up running with no
+/// Borderless/tray apps (where Start -> ShowMainWindow is broken) end up running with no
 /// visible, activatable window - MessageBox.Show(null owner) then spawns an unowned dialog BEHIND
 /// everything. Popups must win the race even against a window that is mid-load: show + briefly topmost +
 /// activate before showing (restoring topmost afterwards) so a line/reconcile dialog lands in front with
